@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         await System.Threading.Tasks.Task.Delay(1500);
         // Skips when no server is selected yet or the user already started a connection during the
         // delay.
-        if (homeVm.SelectedServer is not null && homeVm.State == ConnectionState.Idle)
+        if (homeVm.SelectedServer is not null && homeVm.State == ConnectionState.Disconnected)
             await homeVm.ToggleConnectionCommand.ExecuteAsync(null);
     }
 

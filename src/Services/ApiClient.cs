@@ -19,7 +19,7 @@ public static class ApiClient
                 ["pin"] = pin
             };
 
-            using var req = new HttpRequestMessage(HttpMethod.Post, "https://app-api.vpn-provider.example/login");
+            using var req = new HttpRequestMessage(HttpMethod.Post, $"{Config.ApiBase}/login");
             req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
 
             using var resp = await Http.SendAsync(req);
@@ -48,7 +48,7 @@ public static class ApiClient
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                "https://app-api.vpn-provider.example/subscriptions");
+                $"{Config.ApiBase}/subscriptions");
             req.Headers.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
@@ -89,7 +89,7 @@ public static class ApiClient
             };
 
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                "https://app-api.vpn-provider.example/change_pin");
+                $"{Config.ApiBase}/change_pin");
             req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
             req.Headers.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -124,7 +124,7 @@ public static class ApiClient
         {
             var body = new JsonObject { ["username"] = username };
 
-            using var req = new HttpRequestMessage(HttpMethod.Post, "https://app-api.vpn-provider.example/forgot_pin");
+            using var req = new HttpRequestMessage(HttpMethod.Post, $"{Config.ApiBase}/forgot_pin");
             req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
 
             using var resp = await Http.SendAsync(req);
@@ -152,7 +152,7 @@ public static class ApiClient
     {
         try
         {
-            using var resp = await Http.GetAsync("https://app-api.vpn-provider.example/app_version?platform=linux");
+            using var resp = await Http.GetAsync($"{Config.ApiBase}/app_version?platform={Config.Platform}");
             if (!resp.IsSuccessStatusCode) return null;
             var root = JsonNode.Parse(await resp.Content.ReadAsStringAsync())!.AsObject();
             return new AppVersionInfo(
@@ -167,7 +167,7 @@ public static class ApiClient
     {
         try
         {
-            using var resp = await Http.GetAsync("https://app-api.vpn-provider.example/app_config");
+            using var resp = await Http.GetAsync($"{Config.ApiBase}/app_config");
             if (!resp.IsSuccessStatusCode) return null;
             var root = JsonNode.Parse(await resp.Content.ReadAsStringAsync())!.AsObject();
             return new AppConfig(

@@ -5,6 +5,10 @@ using ZalmeRa.App.Models;
 
 namespace ZalmeRa.App.Services;
 
+/// <summary>
+/// Member order fixes each value's number; reordering changes anything stored or compared
+/// numerically.
+/// </summary>
 public enum ConnectionState { Disconnected, Connecting, Connected, Disconnecting }
 
 /// <summary>

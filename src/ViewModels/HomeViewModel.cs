@@ -104,7 +104,7 @@ public partial class HomeViewModel : ObservableObject
 
     /// <summary>
     /// Whether the traffic speed row is shown; only while connected in
-    /// Speed tunnel mode.
+    /// Tun tunnel mode.
     /// </summary>
     [ObservableProperty]
     private bool _showSpeedStats;
@@ -606,7 +606,7 @@ public partial class HomeViewModel : ObservableObject
             ConnectedCityText = null;
         }
 
-        if (value == ConnectionState.Connected && AppPrefs.Tunnel == TunnelMode.Speed)
+        if (value == ConnectionState.Connected && AppPrefs.Tunnel == TunnelMode.Tun)
         {
             // Zeroing the baseline makes PollSpeed skip its first delta for this connection.
             _lastRxBytes = 0;

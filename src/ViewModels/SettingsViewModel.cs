@@ -1,4 +1,4 @@
-using System.Windows;
+using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalmeRa.App.Models;
@@ -220,7 +220,7 @@ public partial class SettingsViewModel : ObservableObject
             await Task.Delay(1500);
             // Drops the tunnel before shutdown so the installer runs with no live connection.
             TunnelService.Instance.DisconnectSync();
-            Application.Current.Shutdown();
+            (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
         }
         finally
         {
