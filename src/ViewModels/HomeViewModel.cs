@@ -356,6 +356,7 @@ public partial class HomeViewModel : ObservableObject
                 }
                 ErrorMessage = blocked.Message;
                 Servers.Clear();   // don't let a previously-populated server list lie
+                QuickConnectServers.Clear();
                 SelectedServer = null;
                 RebuildGroups();
                 // Returning here means a blocked config is never saved as the last config text.
