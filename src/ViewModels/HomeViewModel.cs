@@ -546,6 +546,7 @@ public partial class HomeViewModel : ObservableObject
             if (_subUrl != null) AppPrefs.LastSubUrl = _subUrl;
             // Compared by reference to the item that was connected.
             foreach (var item in Servers) item.IsConnected = item == SelectedServer;
+            if (AppPrefs.ConnectSoundEnabled) NotificationService.PlaySound("complete");
         }
         catch (Exception ex)
         {
