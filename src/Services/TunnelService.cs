@@ -97,7 +97,11 @@ public sealed class TunnelService
         Logger.Info("Disconnected");
     }
 
-    public void DisconnectSync() => DisconnectAsync().GetAwaiter().GetResult();
+    /// <summary>
+    /// Blocks until disconnected. The work runs off the caller's synchronization context, so a
+    /// call from the UI thread can't deadlock on the awaits inside.
+    /// </summary>
+    public void DisconnectSync() => Task.Run(DisconnectAsync).GetAwaiter().GetResult();
 
     private async Task TeardownBestEffortAsync()
     {

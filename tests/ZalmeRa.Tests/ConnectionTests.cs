@@ -111,7 +111,8 @@ public sealed class ConnectionTests : IDisposable
                 Assert.Equal(server, tunnel.CurrentServer);
                 Assert.Equal("through the tunnel", await http.GetStringAsync(page.BaseUrl + "/"));
 
-                await tunnel.DisconnectAsync();
+                // As quitting and signing out do it, from the UI thread.
+                tunnel.DisconnectSync();
                 Assert.Equal(ConnectionState.Disconnected, tunnel.State);
                 Assert.False(Accepts(AppPrefs.ProxyPort));
             }
