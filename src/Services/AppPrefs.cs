@@ -20,7 +20,8 @@ public static class AppPrefs
 {
     public const string DefaultLanguage = "fa";
 
-    private static readonly string Dir = Path.Combine(
+    /// <summary>The app's config folder, which also holds the session, the instance socket and xray's files.</summary>
+    internal static readonly string Dir = Path.Combine(
         System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
         "ZalmeRa");
 

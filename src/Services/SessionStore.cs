@@ -5,8 +5,7 @@ namespace ZalmeRa.App.Services;
 /// </summary>
 public static class SessionStore
 {
-    private static readonly string TokenPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalmeRa", "session");
+    private static readonly string TokenPath = Path.Combine(AppPrefs.Dir, "session");
 
     public static string? GetToken()
     {
@@ -26,7 +25,7 @@ public static class SessionStore
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(TokenPath)!);
+            Directory.CreateDirectory(AppPrefs.Dir);
             using (File.Create(TokenPath)) { }
             File.SetUnixFileMode(TokenPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             File.WriteAllText(TokenPath, token);

@@ -8,8 +8,7 @@ namespace ZalmeRa.App.Services;
 /// </summary>
 public static class SingleInstance
 {
-    private static readonly string SocketPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalmeRa", "instance.sock");
+    private static readonly string SocketPath = Path.Combine(AppPrefs.Dir, "instance.sock");
 
     private static Socket? _listener;
 
@@ -18,7 +17,7 @@ public static class SingleInstance
 
     public static bool TryBecomePrimary()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(SocketPath)!);
+        Directory.CreateDirectory(AppPrefs.Dir);
         if (File.Exists(SocketPath))
         {
             if (CanConnect()) return false;

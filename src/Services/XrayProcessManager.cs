@@ -16,10 +16,8 @@ public sealed class XrayProcessManager
 {
     public const int SocksPort = 10808;
 
-    private static readonly string Dir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalmeRa");
-    private static readonly string ConfigPath = Path.Combine(Dir, "xray-config.json");
-    private static readonly string PidPath = Path.Combine(Dir, "xray.pid");
+    private static readonly string ConfigPath = Path.Combine(AppPrefs.Dir, "xray-config.json");
+    private static readonly string PidPath = Path.Combine(AppPrefs.Dir, "xray.pid");
 
     private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(15);
 
@@ -31,7 +29,7 @@ public sealed class XrayProcessManager
     public async Task StartAsync(ServerEntry server)
     {
         await StopAsync();
-        Directory.CreateDirectory(Dir);
+        Directory.CreateDirectory(AppPrefs.Dir);
         var outbound = server.Outbound.DeepClone().AsObject();
         outbound["tag"] = "proxy";
         var config = new JsonObject

@@ -72,11 +72,8 @@ public sealed class ConnectionTests : IDisposable
 
     private static void WaitForPort(int port)
     {
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var c = new TcpClient("127.0.0.1", port); return; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
+        for (var i = 0; i < 100 && !Accepts(port); i++) Thread.Sleep(100);
+        if (Accepts(port)) return;
         throw new TimeoutException($"nothing listens on {port}");
     }
 
