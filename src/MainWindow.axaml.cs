@@ -25,7 +25,8 @@ public partial class MainWindow : Window
 
         Opened += (_, _) =>
         {
-            if (StartMinimized) Hide();
+            // Opened comes with every Show, so only the first one may hide (a restore would hide again).
+            if (StartMinimized) { StartMinimized = false; Hide(); }
         };
 
         // Route to Login or Home based on whether a saved session exists.
