@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 
@@ -6,8 +7,22 @@ namespace ZalmeRa.App;
 /// <summary>A small modal window with a text and an OK button.</summary>
 public static class MessageBox
 {
-    public static Task ShowAsync(Window owner, string title, string body)
+    public static async Task ShowAsync(Window owner, string title, string body)
     {
+        // A dialog needs a shown owner, so wait for it (a start in the tray shows it when the user
+        // opens it). Looked at again after the show, which a start in the tray follows with a hide.
+        while (!owner.IsVisible)
+        {
+            var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            void OnChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+            {
+                if (e.Property == Visual.IsVisibleProperty && owner.IsVisible) shown.TrySetResult();
+            }
+            owner.PropertyChanged += OnChanged;
+            await shown.Task;
+            owner.PropertyChanged -= OnChanged;
+        }
+
         var ok = new Button { Content = "OK", HorizontalAlignment = HorizontalAlignment.Center, MinWidth = 80 };
         var dialog = new Window
         {
@@ -26,6 +41,6 @@ public static class MessageBox
             },
         };
         ok.Click += (_, _) => dialog.Close();
-        return dialog.ShowDialog(owner);
+        await dialog.ShowDialog(owner);
     }
 }

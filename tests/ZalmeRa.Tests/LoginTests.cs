@@ -1,5 +1,7 @@
 using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using ZalmeRa.App;
 using ZalmeRa.App.Services;
 using ZalmeRa.App.ViewModels;
 
@@ -103,5 +105,24 @@ public class LoginTests
         Assert.False(SingleInstance.TryBecomePrimary());
         SingleInstance.SignalPrimary();
         Assert.True(shown.Wait(TimeSpan.FromSeconds(5)));
+    }
+
+    [AvaloniaFact]
+    public void A_minimized_start_stays_hidden_until_brought_forward()
+    {
+        SessionStore.Clear();
+        var window = new MainWindow { StartMinimized = true };
+        window.Show();
+        Assert.False(window.IsVisible);
+        // As after an update: the "what's new" dialog waits for its hidden window.
+        var dialog = MessageBox.ShowAsync(window, "title", "body");
+
+        window.RestoreFromTray();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.IsVisible);
+        window.OwnedWindows.Single().Close();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(dialog.IsCompletedSuccessfully);
+        window.Close();
     }
 }
