@@ -257,7 +257,6 @@ public static class ServerParser
     private static string DecodeBase64(string s)
     {
         s = s.Trim().Replace('-', '+').Replace('_', '/');
-        if (s.Length % 4 != 0) s += new string('=', 4 - s.Length % 4);
-        return Encoding.UTF8.GetString(Convert.FromBase64String(s));
+        return Encoding.UTF8.GetString(Convert.FromBase64String(SubscriptionClient.PadBase64(s)));
     }
 }

@@ -66,7 +66,7 @@ public static class SubscriptionClient
         }
     }
 
-    private static string PadBase64(string s)
+    internal static string PadBase64(string s)
     {
         // A length of 10 gives mod 2, so "==" is appended to reach 12.
         int mod = s.Length % 4;
