@@ -198,6 +198,8 @@ public sealed class TunnelService
             // Closing stdin lets a still-running helper end.
             try { if (!p.HasExited) p.StandardInput.Close(); } catch { /* Process may have exited already between HasExited and Close. */ }
             _helper = null;
+            // Teardown can no longer reach it through _helper, so it is released here.
+            p.Dispose();
             // pkexec deny/dismiss exits 126/127.
             if (exitCode == 126 || exitCode == 127)
                 throw new InvalidOperationException(Loc.Get("Home_Error_NoAdmin"));
