@@ -15,6 +15,7 @@ namespace ZalmeRa.App.ViewModels;
 public partial class HomeViewModel : ObservableObject
 {
     private readonly TunnelService _tunnel = TunnelService.Instance;
+    private readonly Action<ConnectionState> _onTunnelStateChanged;
     private readonly string _token;
     private string? _subUrl;
 
@@ -27,6 +28,9 @@ public partial class HomeViewModel : ObservableObject
     private int _connectionInfoGeneration;
 
     public string Token => _token;
+
+    /// <summary>Unsubscribes from the shared tunnel once this session is signed out.</summary>
+    public void DetachFromTunnel() => _tunnel.StateChanged -= _onTunnelStateChanged;
 
     /// <summary>Fires when the user logs out.</summary>
     public event Action? LoggedOut;
@@ -64,8 +68,9 @@ public partial class HomeViewModel : ObservableObject
 
         // The tunnel may raise this from a background thread; marshalling onto the UI dispatcher
         // keeps property change notifications on the UI thread.
-        _tunnel.StateChanged += state =>
+        _onTunnelStateChanged = state =>
             Application.Current.Dispatcher.Invoke(() => State = state);
+        _tunnel.StateChanged += _onTunnelStateChanged;
         State = _tunnel.State;
     }
 

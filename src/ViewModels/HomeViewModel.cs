@@ -19,6 +19,7 @@ public partial class HomeViewModel : ObservableObject
 {
     private readonly string _token;
     private readonly TunnelService _tunnel = TunnelService.Instance;
+    private readonly Action<ConnectionState> _onTunnelStateChanged;
     private string? _subUrl;
 
     public HomeViewModel(string token)
@@ -32,7 +33,8 @@ public partial class HomeViewModel : ObservableObject
         _accountCheckTimer.Tick += (_, _) => CheckAccountStatusAsync();
         // The state change is posted to the UI thread, because State drives bindings and starts
         // the DispatcherTimers.
-        _tunnel.StateChanged += state => Dispatcher.UIThread.Post(() => State = state);
+        _onTunnelStateChanged = state => Dispatcher.UIThread.Post(() => State = state);
+        _tunnel.StateChanged += _onTunnelStateChanged;
         // Picks up a tunnel state that was already set before this view model existed.
         State = _tunnel.State;
     }
@@ -196,6 +198,10 @@ public partial class HomeViewModel : ObservableObject
     }
 
     public string Token => _token;
+
+    /// <summary>Unsubscribes from the shared tunnel once this session is signed out, so a
+    /// later session's connection no longer drives this view model's timers and notifications.</summary>
+    public void DetachFromTunnel() => _tunnel.StateChanged -= _onTunnelStateChanged;
 
     public event Action? LoggedOut;
     public event Action? SettingsRequested;

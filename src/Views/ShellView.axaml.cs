@@ -23,6 +23,8 @@ public partial class ShellView : UserControl
         InitializeComponent();
         _token = token;
         VersionText.Text = "v" + Services.AppVersion.DisplayVersion;
+        // Every sign-out path ends here; the next session gets a new shell and view model.
+        LoggedOut += () => HomeViewModel?.DetachFromTunnel();
         // Checking the button also runs Nav_Changed. The direct call below is harmless because
         // ShowConnect builds its view and view model only once.
         ConnectNav.IsChecked = true;

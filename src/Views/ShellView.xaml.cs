@@ -31,6 +31,7 @@ public partial class ShellView : UserControl
     {
         InitializeComponent();
         _token = token;
+        LoggedOut += () => HomeViewModel?.DetachFromTunnel();
 
         VersionStatusText.Inlines.Add(new System.Windows.Documents.Run("v" + AppVersion.DisplayVersion + " • "));
         var statusRun = new System.Windows.Documents.Run();

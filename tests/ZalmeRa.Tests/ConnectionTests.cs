@@ -5,8 +5,11 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using ZalmeRa.App.Models;
 using ZalmeRa.App.Services;
+using ZalmeRa.App.ViewModels;
+using ZalmeRa.App.Views;
 
 namespace ZalmeRa.Tests;
 
@@ -115,6 +118,21 @@ public sealed class ConnectionTests : IDisposable
             }
         }
         finally { v2ray.Kill(); }
+    }
+
+    [AvaloniaFact]
+    public async Task A_signed_out_home_no_longer_follows_the_tunnel()
+    {
+        AppPrefs.Tunnel = TunnelMode.Proxy;
+        using var api = FakeApi.Answering(404);
+        var home = new ShellView("tok").HomeViewModel!;
+        for (var i = 0; i < 100 && home.ErrorMessage == null; i++) await Task.Delay(50);   // its load is done
+        home.LogoutCommand.Execute(null);
+
+        // The next session's connect.
+        await TunnelService.Instance.ConnectAsync(Entry(1));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(ConnectionState.Disconnected, home.State);
     }
 
     [AvaloniaFact]
