@@ -197,7 +197,7 @@ public partial class HomeViewModel : ObservableObject
     {
         if (value == ConnectionState.Connected)
         {
-            string country = SelectedServer?.Country ?? "";
+            string country = Servers.FirstOrDefault(s => s.Entry.IdentityKey == _tunnel.CurrentServer?.IdentityKey)?.Country ?? "";
             NotificationService.Show(
                 "ZalmeRa",
                 Loc.Format("Notification_Connected", country),
@@ -600,14 +600,15 @@ public partial class HomeViewModel : ObservableObject
             return;
         }
 
+        var server = SelectedServer;
         IsBusy = true;
         try
         {
-            await _tunnel.ConnectAsync(SelectedServer.Entry);
+            await _tunnel.ConnectAsync(server.Entry);
             if (_subUrl != null) AppPrefs.LastSubUrl = _subUrl;
-            // Marks by object identity with the selected item, unlike PopulateServers which
+            // Marks by object identity the item that was connected, unlike PopulateServers which
             // matches on identity key.
-            foreach (var s in Servers) s.IsConnected = s == SelectedServer;
+            foreach (var s in Servers) s.IsConnected = s == server;
             if (AppPrefs.ConnectSoundEnabled) SystemSounds.Asterisk.Play();
         }
         catch (Exception ex)

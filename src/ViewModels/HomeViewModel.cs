@@ -543,15 +543,16 @@ public partial class HomeViewModel : ObservableObject
             ErrorMessage = Loc.Get("Home_Error_SelectServer");
             return;
         }
+        var server = SelectedServer;
         IsBusy = true;
         try
         {
-            await _tunnel.ConnectAsync(SelectedServer.Entry);
+            await _tunnel.ConnectAsync(server.Entry);
             // Reached only when ConnectAsync did not throw, so LastSubUrl records a subscription
             // that actually connected.
             if (_subUrl != null) AppPrefs.LastSubUrl = _subUrl;
-            // Compared by reference to the item that was connected.
-            foreach (var item in Servers) item.IsConnected = item == SelectedServer;
+            // Compared by reference to the item that was connected, even if another was selected meanwhile.
+            foreach (var item in Servers) item.IsConnected = item == server;
             if (AppPrefs.ConnectSoundEnabled) NotificationService.PlaySound("complete");
         }
         catch (Exception ex)
@@ -586,7 +587,8 @@ public partial class HomeViewModel : ObservableObject
         OnPropertyChanged(nameof(IsIdle));
         if (value == ConnectionState.Connected)
         {
-            var countryName = SelectedServer?.Country ?? "";
+            // The connected server's country, not that of a server selected while connecting.
+            var countryName = Servers.FirstOrDefault(s => s.Entry.IdentityKey == _tunnel.CurrentServer?.IdentityKey)?.Country ?? "";
             NotificationService.Show("ZalmeRa", Loc.Format("Notification_Connected", countryName));
         }
         else if (value == ConnectionState.Disconnected)

@@ -121,6 +121,30 @@ public sealed class ConnectionTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Connect_marks_and_names_the_server_it_connected_not_one_selected_meanwhile()
+    {
+        AppPrefs.Tunnel = TunnelMode.Proxy;
+        PathFirst(("notify-send", "echo \"$*\" >> \"$(dirname \"$0\")/shown\""));
+        var shown = Path.Combine(_tempDirs[^1], "shown");
+        var vm = new HomeViewModel("tok");
+        foreach (var entry in ServerParser.Parse($"vless://{Uuid}@127.0.0.1:1?type=tcp#DE\nvless://{Uuid}@127.0.0.1:2?type=tcp#NL"))
+            vm.Servers.Add(new ServerListItem(entry));
+        var (germany, netherlands) = (vm.Servers[0], vm.Servers[1]);
+        vm.SelectedServer = germany;
+
+        var connecting = vm.ToggleConnectionCommand.ExecuteAsync(null);
+        vm.SelectedServer = netherlands;
+        await connecting;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(germany.Entry, TunnelService.Instance.CurrentServer);
+        Assert.True(germany.IsConnected);
+        Assert.False(netherlands.IsConnected);
+        for (var i = 0; i < 50 && !File.Exists(shown); i++) await Task.Delay(100);
+        Assert.Contains("Connected to Germany", File.ReadAllText(shown));
+    }
+
+    [AvaloniaFact]
     public async Task A_signed_out_home_no_longer_follows_the_tunnel()
     {
         AppPrefs.Tunnel = TunnelMode.Proxy;
