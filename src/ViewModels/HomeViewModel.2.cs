@@ -317,6 +317,7 @@ public partial class HomeViewModel : ObservableObject
 
                 ErrorMessage = blocked.Message;
                 Servers.Clear();
+                QuickConnectServers.Clear();
                 SelectedServer = null;
             }
             else

@@ -72,13 +72,16 @@ public class AccountTests
     {
         const string placeholder = "vless://00000000-0000-0000-0000-000000000000@0.0.0.0:1?type=tcp#";
         var port = TestEnvironment.FreePort();
+        var home = new HomeViewModel("tok");
+        using (AccountApi(Links(port))) await home.LoadAsync();
+        Assert.NotEmpty(home.QuickConnectServers);
         using (AccountApi(placeholder + "Account%20blocked\n" + Links(port)))
         {
-            var vm = new HomeViewModel("tok");
-            await vm.LoadAsync();
-            Assert.Equal("Account blocked", vm.ErrorMessage);
-            Assert.Empty(vm.Servers);
-            Assert.Null(vm.SelectedServer);
+            await home.RefreshCommand.ExecuteAsync(null);
+            Assert.Equal("Account blocked", home.ErrorMessage);
+            Assert.Empty(home.Servers);
+            Assert.Empty(home.QuickConnectServers);
+            Assert.Null(home.SelectedServer);
         }
 
         SessionStore.SaveToken("tok");
