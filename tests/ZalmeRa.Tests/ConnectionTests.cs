@@ -127,21 +127,22 @@ public sealed class ConnectionTests : IDisposable
         PathFirst(("notify-send", "echo \"$*\" >> \"$(dirname \"$0\")/shown\""));
         var shown = Path.Combine(_tempDirs[^1], "shown");
         var vm = new HomeViewModel("tok");
-        foreach (var entry in ServerParser.Parse($"vless://{Uuid}@127.0.0.1:1?type=tcp#DE\nvless://{Uuid}@127.0.0.1:2?type=tcp#NL"))
+        foreach (var entry in ServerParser.Parse($"vless://{Uuid}@127.0.0.1:1?type=tcp#SE\nvless://{Uuid}@127.0.0.1:2?type=tcp#NO"))
             vm.Servers.Add(new ServerListItem(entry));
-        var (germany, netherlands) = (vm.Servers[0], vm.Servers[1]);
-        vm.SelectedServer = germany;
+        var (sweden, norway) = (vm.Servers[0], vm.Servers[1]);
+        vm.SelectedServer = sweden;
 
         var connecting = vm.ToggleConnectionCommand.ExecuteAsync(null);
-        vm.SelectedServer = netherlands;
+        vm.SelectedServer = norway;
         await connecting;
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal(germany.Entry, TunnelService.Instance.CurrentServer);
-        Assert.True(germany.IsConnected);
-        Assert.False(netherlands.IsConnected);
-        for (var i = 0; i < 50 && !File.Exists(shown); i++) await Task.Delay(100);
-        Assert.Contains("Connected to Germany", File.ReadAllText(shown));
+        Assert.Equal(sweden.Entry, TunnelService.Instance.CurrentServer);
+        Assert.True(sweden.IsConnected);
+        Assert.False(norway.IsConnected);
+        // Home view models of other tests announce it too, each with its own selection (never these countries).
+        for (var i = 0; i < 50 && !(File.Exists(shown) && File.ReadAllText(shown).Contains("Sweden")); i++) await Task.Delay(100);
+        Assert.Contains("Connected to Sweden", File.ReadAllText(shown));
     }
 
     [AvaloniaFact]
