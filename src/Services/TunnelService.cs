@@ -192,6 +192,8 @@ public sealed class TunnelService
         var completed = await Task.WhenAny(ready.Task, Task.Delay(TimeSpan.FromSeconds(90)));
         if (completed != ready.Task || !ready.Task.Result)
         {
+            // An exit can be seen before its last lines (NOGATEWAY) are read: let the readers finish.
+            if (p.HasExited) await p.WaitForExitAsync();
             // -1 marks a timeout while the helper is still running.
             int exitCode = p.HasExited ? p.ExitCode : -1;
             string detail = string.Join(" | ", recent);
