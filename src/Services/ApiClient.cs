@@ -29,7 +29,7 @@ public static class ApiClient
             {
                 System.Net.HttpStatusCode.OK =>
                     new LoginResult.Success((string)root["token"]!),
-                (System.Net.HttpStatusCode)423 =>
+                System.Net.HttpStatusCode.Locked =>
                     new LoginResult.Locked((int?)root["retry_after"] ?? 0),
                 System.Net.HttpStatusCode.Forbidden =>
                     new LoginResult.Expired(),
@@ -102,7 +102,7 @@ public static class ApiClient
             {
                 System.Net.HttpStatusCode.OK =>
                     new ChangePinResult.Success(),
-                (System.Net.HttpStatusCode)423 =>
+                System.Net.HttpStatusCode.Locked =>
                     new ChangePinResult.Locked((int?)root["retry_after"] ?? 0),
                 System.Net.HttpStatusCode.Unauthorized =>
                     new ChangePinResult.Invalid(Loc.Get("Settings_Error_OldPinInvalid")),
@@ -136,7 +136,7 @@ public static class ApiClient
                     new ForgotPinResult.Sent(),
                 System.Net.HttpStatusCode.NotFound =>
                     new ForgotPinResult.UsernameNotFound(),
-                (System.Net.HttpStatusCode)429 =>
+                System.Net.HttpStatusCode.TooManyRequests =>
                     new ForgotPinResult.RateLimited((int?)root["retry_after"] ?? 60),
                 _ =>
                     new ForgotPinResult.SendFailed(),

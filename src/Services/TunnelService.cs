@@ -142,7 +142,7 @@ public sealed class TunnelService
         }
         psi.ArgumentList.Add("run");
         psi.ArgumentList.Add(dockHost);
-        psi.ArgumentList.Add(10808.ToString());
+        psi.ArgumentList.Add(XrayProcessManager.SocksPort.ToString());
 
         // cc-tun prints READY on stdout once the tun device is up; the last
         // lines of its output are kept for the error message on failure.

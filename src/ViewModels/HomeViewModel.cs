@@ -171,7 +171,7 @@ public partial class HomeViewModel : ObservableObject
     private void PollSpeed()
     {
         var iface = NetworkInterface.GetAllNetworkInterfaces()
-            .FirstOrDefault(n => n.Name == "cctun0");
+            .FirstOrDefault(n => n.Name == TunnelService.TunAdapterName);
         if (iface == null) return;
         var stats = iface.GetIPv4Statistics();
         var rx = stats.BytesReceived;
