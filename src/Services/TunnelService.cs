@@ -120,7 +120,7 @@ public sealed class TunnelService
 
         // The relay must route to a literal IPv4 — a hostname would loop
         // through the tun device.
-        string dockHost = await ResolveToIpAsync(server.Host);
+        string serverIp = await ResolveToIpAsync(server.Host);
 
         // The helper keeps running until "stop" arrives on stdin.
         var psi = new ProcessStartInfo
@@ -141,7 +141,7 @@ public sealed class TunnelService
             psi.ArgumentList.Add(helperPath);
         }
         psi.ArgumentList.Add("run");
-        psi.ArgumentList.Add(dockHost);
+        psi.ArgumentList.Add(serverIp);
         psi.ArgumentList.Add(XrayProcessManager.SocksPort.ToString());
 
         // cc-tun prints READY on stdout once the tun device is up; the last

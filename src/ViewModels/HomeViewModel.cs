@@ -439,9 +439,9 @@ public partial class HomeViewModel : ObservableObject
         QuickConnectServers.Clear();
         // GroupBy keeps countries in order of first appearance, so these are the first four
         // countries in the server list.
-        foreach (var group in Servers.GroupBy(s => s.Country).Select(g => g.First()).Take(4))
+        foreach (var server in Servers.GroupBy(s => s.Country).Select(g => g.First()).Take(4))
         {
-            QuickConnectServers.Add(group);
+            QuickConnectServers.Add(server);
         }
     }
 
