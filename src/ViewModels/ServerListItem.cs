@@ -5,7 +5,7 @@ using ZalmeRa.App.Services;
 
 namespace ZalmeRa.App.ViewModels;
 
-/// <summary>One row in the server-list panel — an immutable <see cref="ServerEntry"/> enriched with the ping-result overlay (§7.3).</summary>
+/// <summary>One row in the server-list panel — an immutable <see cref="ServerEntry"/> enriched with the ping-result overlay.</summary>
 public partial class ServerListItem : ObservableObject
 {
     private int _occurrenceInCountry;   // key to regenerate DisplayName when the name style changes
@@ -27,7 +27,7 @@ public partial class ServerListItem : ObservableObject
     [ObservableProperty] private bool _isConnected;                         // true for the server you're connected to
     [ObservableProperty] private bool _isSelected;
 
-    /// <summary>The position of this server within its country's list (§7.3 "DE Server 4") — regenerate <see cref="DisplayName"/> if the user switches the naming style.</summary>
+    /// <summary>The position of this server within its country's list ("DE Server 4") — regenerate <see cref="DisplayName"/> if the user switches the naming style.</summary>
     public void SetOccurrenceInCountry(int occurrence)
     {
         _occurrenceInCountry = occurrence;
