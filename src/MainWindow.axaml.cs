@@ -92,7 +92,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Failures are only logged, and nothing is shown when no newer build is found.
     /// </summary>
-    private static async System.Threading.Tasks.Task CheckForUpdateAndNotifyAsync()
+    private static async Task CheckForUpdateAndNotifyAsync()
     {
         try
         {
@@ -105,9 +105,9 @@ public partial class MainWindow : Window
         catch (Exception ex) { Logger.Warn($"CheckForUpdateAndNotifyAsync failed: {ex.Message}"); }
     }
 
-    private static async System.Threading.Tasks.Task TryAutoConnectAsync(ViewModels.HomeViewModel homeVm)
+    private static async Task TryAutoConnectAsync(ViewModels.HomeViewModel homeVm)
     {
-        await System.Threading.Tasks.Task.Delay(1500);
+        await Task.Delay(1500);
         // Skips when no server is selected yet or the user already started a connection during the
         // delay.
         if (homeVm.SelectedServer is not null && homeVm.State == ConnectionState.Disconnected)
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             {
                 ToolTipText = "ZalmeRa",
                 Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(
-                    new System.Uri("avares://zalmera/Resources/Images/icon.png"))),
+                    new Uri("avares://zalmera/Resources/Images/icon.png"))),
                 Menu = new NativeMenu { openItem, exitItem },
             };
             _tray.IsVisible = true;
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         base.OnClosing(e);
     }
 
-    protected override void OnClosed(System.EventArgs e)
+    protected override void OnClosed(EventArgs e)
     {
         _tray?.Dispose();
         base.OnClosed(e);

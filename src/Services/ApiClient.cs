@@ -58,7 +58,7 @@ public static class ApiClient
             var root = JsonNode.Parse(await resp.Content.ReadAsStringAsync())!.AsObject();
             var subsArray = root["subscriptions"]!.AsArray();
 
-            var subs = new System.Collections.Generic.List<Subscription>();
+            var subs = new List<Subscription>();
             foreach (var node in subsArray)
             {
                 var obj = node!.AsObject();
@@ -82,7 +82,7 @@ public static class ApiClient
     {
         try
         {
-            var body = new System.Text.Json.Nodes.JsonObject
+            var body = new JsonObject
             {
                 ["old_pin"] = oldPin,
                 ["new_pin"] = newPin,
@@ -95,8 +95,8 @@ public static class ApiClient
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
             using var resp = await Http.SendAsync(req);
-            var root = System.Text.Json.Nodes.JsonNode.Parse(
-                await resp.Content.ReadAsStringAsync())?.AsObject() ?? new System.Text.Json.Nodes.JsonObject();
+            var root = JsonNode.Parse(
+                await resp.Content.ReadAsStringAsync())?.AsObject() ?? new JsonObject();
 
             return resp.StatusCode switch
             {

@@ -22,7 +22,7 @@ public static class AppPrefs
 
     /// <summary>The app's config folder, which also holds the session, the instance socket and xray's files.</summary>
     internal static readonly string Dir = Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "ZalmeRa");
 
     private static readonly string PrefsPath = Path.Combine(Dir, "prefs.json");
@@ -176,7 +176,7 @@ public static class AppPrefs
     {
         var obj = Load();
         obj["last_ping_results"] = json;
-        obj["last_ping_time"]    = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        obj["last_ping_time"]    = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         obj["last_ping_sub_url"] = subUrl;
         Save();
     }
@@ -190,7 +190,7 @@ public static class AppPrefs
     {
         var obj = Load();
         obj["last_config_text"]   = text;
-        obj["last_config_time"]   = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        obj["last_config_time"]   = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         obj["last_config_sub_url"] = subUrl;
         Save();
     }
@@ -212,7 +212,7 @@ public static class AppPrefs
         get => Load()["pinned_countries"]?.AsArray()
                  .Select(n => n!.GetValue<string>())
                  .ToHashSet()
-            ?? System.Linq.Enumerable.Empty<string>().ToHashSet();
+            ?? Enumerable.Empty<string>().ToHashSet();
         set
         {
             Load()["pinned_countries"] = new JsonArray(

@@ -146,7 +146,7 @@ public sealed class TunnelService
 
         // cc-tun prints READY on stdout once the tun device is up; the last
         // lines of its output are kept for the error message on failure.
-        var recent = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var recent = new ConcurrentQueue<string>();
         void Remember(string line)
         {
             // Only the last 20 lines are kept for the failure message.

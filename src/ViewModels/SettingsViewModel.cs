@@ -58,7 +58,7 @@ public partial class SettingsViewModel : ObservableObject
     private string? _updateMessage;
 
     [ObservableProperty]
-    private ZalmeRa.App.Models.AppVersionInfo? _availableUpdate;
+    private AppVersionInfo? _availableUpdate;
 
     public event Action? LoggedOut;
     public event Action? BackRequested;
