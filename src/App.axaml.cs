@@ -57,7 +57,7 @@ public static class Conv
         new FuncValue(v => v is true ? Accent : Brushes.Transparent);
     public static readonly IValueConverter ConnectedDot =
         new FuncValue(v => v is true
-            ? (IBrush)new SolidColorBrush(Color.Parse("#FF00E676"), 1)
+            ? new SolidColorBrush(Color.Parse("#FF00E676"), 1)
             : Brushes.Transparent);
 }
 
